@@ -26,7 +26,7 @@ namespace Gravegoods
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency(
-        RegeneratingWorldCompat.ModGuid,
+        RegeneratingWorldCompat.Guid,
         BepInDependency.DependencyFlags.SoftDependency
     )]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]

@@ -126,7 +126,7 @@ namespace Gravegoods.Loot
                 System.IO.Directory.CreateDirectory(Directory);
                 if (!File.Exists(FilePath))
                 {
-                    File.WriteAllText(FilePath, DefaultFile);
+                    File.WriteAllText(FilePath, DefaultLootFile.Text);
                     GravegoodsPlugin.LogInfo("Wrote default loot tables to " + FilePath + ".");
                 }
 
@@ -137,7 +137,7 @@ namespace Gravegoods.Loot
             catch (Exception e)
             {
                 GravegoodsPlugin.LogError("Could not read " + FilePath + ", using built-in defaults: " + e.Message);
-                _localText = DefaultFile;
+                _localText = DefaultLootFile.Text;
             }
 
             Revision++;
