@@ -69,7 +69,7 @@ namespace Gravegoods.Tests
         {
             Host?.Dispose();
             Console.SetOut(_console);
-            Directory.Delete(ConfigDir, true);
+            if (Directory.Exists(ConfigDir)) Directory.Delete(ConfigDir, true);
         }
     }
 }
