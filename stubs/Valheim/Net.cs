@@ -55,7 +55,6 @@ public class ZDO
         m_owner = owner;
     }
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZNet.GetUID();
 
