@@ -41,7 +41,7 @@ namespace Gravegoods.Tests
         }
 
         [Fact]
-        public void Report_RewritesReportMd()
+        public void Report_RewritesReportMd_AndSaysWhenItCannot()
         {
             Start();
             string path = Path.Combine(ConfigDir, "Gravegoods", "report.md");
@@ -50,6 +50,11 @@ namespace Gravegoods.Tests
             File.Delete(path);
             Assert.EndsWith("Wrote " + path + "\n", Run("gravegoods REPORT").Replace("\r", ""));
             Assert.StartsWith("# Gravegoods loot report", File.ReadAllText(path));
+
+            // A report that can't be written is not reported as written.
+            File.Delete(path);
+            Directory.CreateDirectory(path);
+            Assert.EndsWith("Could not write the report; see the log.\n", Run("gravegoods report").Replace("\r", ""));
         }
 
         [Fact]

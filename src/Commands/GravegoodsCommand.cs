@@ -161,8 +161,8 @@ namespace Gravegoods.Commands
                 context.AddString("Load into a world first.");
                 return;
             }
-            LootReport.Write(pools);
-            context.AddString($"Wrote {LootReport.FilePath}");
+            context.AddString(LootReport.Write(pools)
+                ? $"Wrote {LootReport.FilePath}" : "Could not write the report; see the log.");
         }
 
         // `legacy` alone only shows the state.

@@ -1,7 +1,7 @@
 /*
  * Builds a Markdown summary of the current loot tables and built pools and saves it as report.md
  * in the loot-table folder. Write wraps Build in a try, so any file error becomes a logged warning
- * and never reaches the caller. Build goes through the eight tiers in enum order: each tier's
+ * and a false result. Build goes through the eight tiers in enum order: each tier's
  * resources with their share of the weight, then the ammo, gear and enhanced-gear pools through
  * AppendPool. After the tiers come the excluded items, grouped by GroupName, and then the unknown
  * materials. Enhancer names and excluded prefabs are sorted ordinally, so their order never
@@ -23,7 +23,7 @@ namespace Gravegoods.Diagnostics
     {
         internal static string FilePath => Path.Combine(LootTables.Directory, "report.md");
 
-        internal static void Write(LootPools pools)
+        internal static bool Write(LootPools pools)
         {
             try
             {
@@ -32,10 +32,12 @@ namespace Gravegoods.Diagnostics
                 Directory.CreateDirectory(LootTables.Directory);
                 File.WriteAllText(FilePath, Build(pools));
                 GravegoodsPlugin.LogInfo($"Wrote {FilePath}.");
+                return true;
             }
             catch (Exception e)
             {
                 GravegoodsPlugin.LogWarning($"Could not write report: {e.Message}");
+                return false;
             }
         }
 
