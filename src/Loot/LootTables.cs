@@ -20,8 +20,8 @@ namespace Gravegoods.Loot
     internal static class LootTables
     {
         /// <summary>
-        /// Name of the file inside Directory; LoadLocal creates it from DefaultLootFile.Text when it is
-        /// absent.
+        /// Name of the file inside Directory; LoadLocal creates it from DefaultLootFile.Text when
+        /// it is absent.
         /// </summary>
         internal const string FileName = "loot.txt";
 
@@ -114,9 +114,9 @@ namespace Gravegoods.Loot
         }
 
         /// <summary>
-        /// An existing file is never overwritten; only a missing one is created from DefaultLootFile.Text.
-        /// Any exception while creating the folder, writing or reading leaves the built-in text
-        /// active instead, so _localText is never left null.
+        /// An existing file is never overwritten; only a missing one is created from
+        /// DefaultLootFile.Text. Any exception while creating the folder, writing or reading leaves
+        /// the built-in text active instead, so _localText is never left null.
         /// </summary>
         internal static void LoadLocal()
         {
@@ -168,8 +168,9 @@ namespace Gravegoods.Loot
 
         /// <summary>
         /// The same text as DefaultLootFile.Text, which LoadLocal writes to loot.txt when the file is
-        /// missing and uses directly when the file cannot be read. Bracketed headers open sections, everything after # is a comment, and
-        /// resource lines give the item, a min-max count, then an optional weight.
+        /// missing and uses directly when the file cannot be read. Bracketed headers open sections,
+        /// everything after # is a comment, and resource lines give the item, a min-max count, then
+        /// an optional weight.
         /// </summary>
         private const string DefaultFile = @"# Gravegoods loot tables
 #
