@@ -75,7 +75,7 @@ namespace Gravegoods.Commands
                 return;
             }
 
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Tiers.Count; i++)
             {
                 // The tier name is padded to 12 characters and each count to 3, so the eight rows
                 // line up in columns.

@@ -78,7 +78,7 @@ namespace Gravegoods.Diagnostics
 
             // Resources, Ammo, Gear and GearEnhanced are all indexed by the same tier number that
             // is cast to Tier here.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Tiers.Count; i++)
             {
                 var tier = (Tier)i;
                 sb.AppendLine($"## {tier}");

@@ -285,7 +285,7 @@ namespace Gravegoods.Loot
         /// </summary>
         private static List<ResourceEntry>[] NewTierLists()
         {
-            var lists = new List<ResourceEntry>[8];
+            var lists = new List<ResourceEntry>[Tiers.Count];
             for (int i = 0; i < lists.Length; i++) lists[i] = new List<ResourceEntry>();
             return lists;
         }

@@ -77,7 +77,7 @@ namespace Gravegoods.Loot
         {
             // Eight lists, one per rung, so every Tier cast used as an index must stay below this
             // length.
-            List<PoolItem>[] lists = new List<PoolItem>[8];
+            List<PoolItem>[] lists = new List<PoolItem>[Tiers.Count];
             for (int i = 0; i < lists.Length; i++)
                 lists[i] = new List<PoolItem>();
             return lists;
