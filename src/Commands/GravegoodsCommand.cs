@@ -58,7 +58,7 @@ namespace Gravegoods.Commands
 
         private static void Status(Terminal context)
         {
-            context.AddString("Gravegoods v0.2.0 — "
+            context.AddString($"Gravegoods v{GravegoodsPlugin.PluginVersion} — "
                 + (GravegoodsConfig.Enabled.Value ? "enabled" : "DISABLED"));
             context.AddString($"Loot tables: {LootTables.SourceDescription}");
             // P0 shows each fraction as a whole percent, so the default 0.08 prints as about 8%.
@@ -188,13 +188,13 @@ namespace Gravegoods.Commands
             switch (args[1].ToLowerInvariant())
             {
                 case "on":
-                    ZoneSystem.instance.SetGlobalKey("gravegoods_legacy");
+                    ZoneSystem.instance.SetGlobalKey(ChestLoot.LegacyGlobalKey);
                     context.AddString("Legacy rolls ON for this world: chests from before Gravegoods roll once when first opened.");
                     GravegoodsPlugin.LogInfo("Legacy rolls turned on.");
                     break;
                 case "off":
                     // Turning the key off does not undo loot that chests have already rolled.
-                    ZoneSystem.instance.RemoveGlobalKey("gravegoods_legacy");
+                    ZoneSystem.instance.RemoveGlobalKey(ChestLoot.LegacyGlobalKey);
                     context.AddString("Legacy rolls off. Chests that already rolled keep their loot.");
                     GravegoodsPlugin.LogInfo("Legacy rolls turned off.");
                     break;

@@ -49,7 +49,7 @@ namespace Gravegoods.Diagnostics
             sb.AppendLine("# Gravegoods loot report");
             sb.AppendLine();
             sb.AppendLine($"Generated {DateTime.Now:yyyy-MM-dd HH:mm}  ");
-            sb.AppendLine("Gravegoods v0.2.0  ");
+            sb.AppendLine($"Gravegoods v{GravegoodsPlugin.PluginVersion}  ");
             sb.AppendLine($"Loot tables: {LootTables.SourceDescription}  ");
             sb.AppendLine($"{pools.ItemCount} item prefabs in ObjectDB.");
             sb.AppendLine();
