@@ -149,16 +149,16 @@ namespace Gravegoods.Diagnostics
 
             // The Enhanced by column is added only if some item in this pool has an enhancer, and
             // items without one then leave that cell blank.
-            bool unofficial = items.Any(i => i.Enhancer != null);
-            sb.AppendLine(unofficial
+            bool anyEnhanced = items.Any(i => i.Enhancer != null);
+            sb.AppendLine(anyEnhanced
                 ? "| Prefab | Name | Placed by | Enhanced by |"
                 : "| Prefab | Name | Placed by |");
-            sb.AppendLine(unofficial
+            sb.AppendLine(anyEnhanced
                 ? "|---|---|---|---|"
                 : "|---|---|---|");
             foreach (var item in items)
                 sb.AppendLine($"| `{item.Prefab}` | {DisplayName(item)} | {item.Because} |"
-                    + (unofficial ? $" {item.Enhancer} |" : ""));
+                    + (anyEnhanced ? $" {item.Enhancer} |" : ""));
             sb.AppendLine();
         }
 

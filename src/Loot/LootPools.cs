@@ -199,7 +199,7 @@ namespace Gravegoods.Loot
                 string prefab = go.name;
                 string because = null;
                 Tier itemTier = Tier.Meadows;
-                string beneficiary = null;
+                string rungReason = null;
 
                 // The order sets precedence. [never] beats an override, and an override skips the
                 // DLC, recipe and boss checks entirely. Only items that reach the last branch have
@@ -207,7 +207,7 @@ namespace Gravegoods.Loot
                 if (file.Never.Contains(prefab))
                     because = "listed in [never]";
                 else if (file.Overrides.TryGetValue(prefab, out itemTier))
-                    beneficiary = "[overrides]";   // say why, so the report is honest
+                    rungReason = "[overrides]";   // say why, so the report is honest
                 else if (!string.IsNullOrEmpty(shared.m_dlc))
                     because = "DLC item";
                 else if (!classifier.HasRecipe(prefab))
@@ -215,13 +215,13 @@ namespace Gravegoods.Loot
                 else
                 {
                     // A boss gate excludes the item outright rather than raising its rung. When
-                    // TryResolve fails, beneficiary holds the blocking ingredient's name or reason
+                    // TryResolve fails, rungReason holds the blocking ingredient's name or reason
                     // and becomes the exclusion text.
                     string gate = classifier.BossGate(prefab);
                     if (gate != null)
                         because = "needs boss material " + gate;
-                    else if (!classifier.TryResolve(prefab, out itemTier, out beneficiary))
-                        because = "unknown ingredient " + beneficiary;
+                    else if (!classifier.TryResolve(prefab, out itemTier, out rungReason))
+                        because = "unknown ingredient " + rungReason;
                 }
 
                 // A non-null because means the item is excluded; it goes to the report and never
@@ -238,7 +238,7 @@ namespace Gravegoods.Loot
                     Go = go,
                     Tier = itemTier,
                     Kind = kind,
-                    Because = beneficiary,
+                    Because = rungReason,
                 };
                 // Ammo is never split by enhancer; only gear is checked with Enhancer.
                 if (kind == PoolKind.Ammo)
