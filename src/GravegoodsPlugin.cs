@@ -78,7 +78,6 @@ namespace Gravegoods
 
             LogInfo($"Harmony bound {bound.Count} target(s):");
             foreach (var m in bound)
-
                 LogInfo($"  bound  {m.DeclaringType?.FullName}.{m.Name}");
 
             int unresolved = 0;

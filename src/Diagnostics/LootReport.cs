@@ -43,7 +43,7 @@ namespace Gravegoods.Diagnostics
 
         private static string Build(LootPools pools)
         {
-            LootFile t = LootTables.Current;
+            LootFile file = LootTables.Current;
             var sb = new StringBuilder();
 
             sb.AppendLine("# Gravegoods loot report");
@@ -55,21 +55,21 @@ namespace Gravegoods.Diagnostics
             sb.AppendLine();
             // An empty enhancer set prints a note that variants drop as plain gear, and
             // EnhancersFromDefault adds a sentence saying the list is the built-in one.
-            sb.AppendLine("Enhanced gear needs one of: " + (t.Enhancers.Count == 0
+            sb.AppendLine("Enhanced gear needs one of: " + (file.Enhancers.Count == 0
                 ? "_nothing (no [enhancers] listed, so variants drop as plain gear)_"
-                : string.Join(", ", t.Enhancers.OrderBy(n => n, StringComparer.Ordinal).Select(n => $"`{n}`")))
-                + (t.EnhancersFromDefault
+                : string.Join(", ", file.Enhancers.OrderBy(n => n, StringComparer.Ordinal).Select(n => $"`{n}`")))
+                + (file.EnhancersFromDefault
                     ? ". loot.txt has no [enhancers] section, so this is the built-in list; add the section to change it."
                     : "."));
             sb.AppendLine();
 
             // The problems section appears only when there is at least one parse warning or one
             // name that isn't an item.
-            if (t.Warnings.Count > 0 || pools.MissingNames.Count > 0)
+            if (file.Warnings.Count > 0 || pools.MissingNames.Count > 0)
             {
                 sb.AppendLine("## Problems in loot.txt");
                 sb.AppendLine();
-                foreach (string w in t.Warnings) sb.AppendLine($"- {w}");
+                foreach (string w in file.Warnings) sb.AppendLine($"- {w}");
                 if (pools.MissingNames.Count > 0)
                     sb.AppendLine($"- Not items in this install (typo, or the mod that adds them is not loaded): "
                         + string.Join(", ", pools.MissingNames.Select(n => $"`{n}`")));
@@ -84,7 +84,7 @@ namespace Gravegoods.Diagnostics
                 sb.AppendLine($"## {tier}");
                 sb.AppendLine();
 
-                var resources = t.Resources[i];
+                var resources = file.Resources[i];
                 sb.AppendLine($"**Resources** ({resources.Count})");
                 sb.AppendLine();
                 if (resources.Count == 0)
